@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -116,11 +117,9 @@ namespace ASM970.control.Lib.ASC970ServerInfo.Stubs
             if (type == MAPTYPE)
             {
                 byte[] image = found ? File.ReadAllBytes(path) : new byte[0];
-                byte[] rest = Encoding.ASCII.GetBytes(status + "P0000003" + image.Length.ToString("X8"));
-                answer = new byte[16 + rest.Length + image.Length];
-                Encoding.ASCII.GetBytes("CL" + type + "R" + (rest.Length + image.Length).ToString("X8")).CopyTo(answer, 0);
-                rest.CopyTo(answer, 16);
-                image.CopyTo(answer, 16 + rest.Length);
+                // 画像の長さはバイト数で数える
+                string rest = status + "P0000003" + image.Length.ToString("X8");
+                answer = Encoding.ASCII.GetBytes("CL" + type + "R" + (rest.Length + image.Length).ToString("X8") + rest).Concat(image).ToArray();
             }
             else
             {
