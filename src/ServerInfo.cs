@@ -434,28 +434,28 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                 int status = 0;
                 try
                 {
-                    ns.Read(b, 0, TYPESIZE);
+                    ns.ReadExactly(b, 0, TYPESIZE);
                     string typeCheck = System.Text.Encoding.UTF8.GetString(b);
                     // リクエストメッセージが正常かチェック
                     if (typeCheck.Equals(typeR))
                     {
                         // 長さ取得
-                        ns.Read(b, 0, TYPESIZE);
+                        ns.ReadExactly(b, 0, TYPESIZE);
                         string s = System.Text.Encoding.UTF8.GetString(b);
                         int len = Convert.ToInt32(s, 16);
                         int readcount;
                         int size;
                         // P0000000
-                        ns.Read(b, 0, TYPESIZE);
+                        ns.ReadExactly(b, 0, TYPESIZE);
                         string param1 = System.Text.Encoding.UTF8.GetString(b);
                         string tempstr = null;
                         if (param1.Equals(PARAM1))
                         {
-                            ns.Read(b, 0, TYPESIZE);
+                            ns.ReadExactly(b, 0, TYPESIZE);
                             tempstr = System.Text.Encoding.UTF8.GetString(b);
                             size = Convert.ToInt32(tempstr, 16);
                             byte[] retcodebyte = new byte[size];
-                            ns.Read(retcodebyte, 0, size);
+                            ns.ReadExactly(retcodebyte, 0, size);
                             tempstr = System.Text.Encoding.UTF8.GetString(retcodebyte);
                             // サーバサイドエラーチェック
                             status = Convert.ToInt32(tempstr, 16);
@@ -481,11 +481,11 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                             return retcode;
                         }
                         // P0000003
-                        ns.Read(b, 0, TYPESIZE);
+                        ns.ReadExactly(b, 0, TYPESIZE);
                         param1 = System.Text.Encoding.UTF8.GetString(b);
                         if (param1.Equals(PARAM4))
                         {
-                            ns.Read(b, 0, TYPESIZE);
+                            ns.ReadExactly(b, 0, TYPESIZE);
                             tempstr = System.Text.Encoding.UTF8.GetString(b);
                             size = Convert.ToInt32(tempstr, 16);
                             // ファイル書き込み用処理
@@ -498,6 +498,8 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                                     int barray = ns.Read(retdata, 0, RSIZE);
                                     if (barray == 0)
                                     {
+                                        // 画像の途中で切断された場合
+                                        retcode = (int)RETCODE.networkerr;
                                         break;
                                     }
                                     try
@@ -978,13 +980,13 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                 int status = 0;
                 try
                 {
-                    sr.Read(b, 0, TYPESIZE);
+                    sr.ReadBlock(b, 0, TYPESIZE);
                     string typeCheck = new string(b);
                     // リクエストメッセージが正常かチェック
                     if (typeCheck.Equals(typeR))
                     {
                         // 長さ取得
-                        sr.Read(b, 0, TYPESIZE);
+                        sr.ReadBlock(b, 0, TYPESIZE);
                         string s = new string(b);
                         int len = Convert.ToInt32(s, 16);
 

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using ASM970.control.Lib.ASC970ServerInfo.Stubs;
 using Xunit;
 
@@ -93,6 +95,34 @@ namespace ASM970.control.Lib.ASC970ServerInfo.Tests
             Assert.Equal(image, File.ReadAllBytes(file));
 
             Assert.Equal(-12, _info.getMapImage(2, file));
+
+            // 告知より短い画像のまま切断されたら成功にしない
+            string rest = "P0000000000000010P000000300000100";
+            Task server = AnswerOnce("CL00004R" + (rest.Length + 5).ToString("X8") + rest + "short");
+            Assert.Equal(-11, _info.getMapImage(1, file));
+            server.Wait();
+        }
+
+        /// <summary>
+        /// 一度だけ接続を受け、リクエストを読んで answer を返して切断する。
+        /// </summary>
+        private Task AnswerOnce(string answer)
+        {
+            TcpListener once = new TcpListener(IPAddress.Loopback, 0);
+            once.Start();
+            _info.setPortNo((uint)((IPEndPoint)once.LocalEndpoint).Port);
+            return Task.Run(() =>
+            {
+                using (TcpClient client = once.AcceptTcpClient())
+                {
+                    NetworkStream ns = client.GetStream();
+                    byte[] head = new byte[16];
+                    ns.ReadExactly(head);
+                    ns.ReadExactly(new byte[Convert.ToInt32(Encoding.ASCII.GetString(head, 8, 8), 16)]);
+                    ns.Write(Encoding.ASCII.GetBytes(answer));
+                }
+                once.Stop();
+            });
         }
 
         [Fact]
