@@ -977,7 +977,6 @@ namespace ASM970.control.Lib.ASC970ServerInfo
 
                 // リクエストメッセージ
                 char[] b = new char[TYPESIZE];
-                int status = 0;
                 try
                 {
                     sr.ReadBlock(b, 0, TYPESIZE);
