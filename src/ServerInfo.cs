@@ -356,7 +356,7 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                 case (int)INFOLIST.alarm:
                 // バックアップレコーダ
                 case (int)INFOLIST.backuprecorder:
-                    if ((sateliteid < 0)
+                    if ((sateliteid < UNITID_MIN)
                         || (UNITID_MAX < sateliteid))
                     {
                         res.ErrorCode = (int)RETCODE.paramerr;
@@ -369,8 +369,8 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                     break;
                 // 順序設定
                 case (int)INFOLIST.sequence:
-                    if ((sateliteid < 0)
-                        || (2 < sateliteid))
+                    if ((sateliteid < (int)SEQUENCE.tourseq)
+                        || ((int)SEQUENCE.grouppreset < sateliteid))
                     {
                         res.ErrorCode = (int)RETCODE.paramerr;
                     }
