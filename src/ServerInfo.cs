@@ -447,9 +447,9 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                         int size;
                         // P0000000
                         ns.ReadExactly(b, 0, TYPESIZE);
-                        string param1 = System.Text.Encoding.UTF8.GetString(b);
+                        string paramname = System.Text.Encoding.UTF8.GetString(b);
                         string tempstr = null;
-                        if (param1.Equals(PARAM1))
+                        if (paramname.Equals(PARAM1))
                         {
                             ns.ReadExactly(b, 0, TYPESIZE);
                             tempstr = System.Text.Encoding.UTF8.GetString(b);
@@ -482,8 +482,8 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                         }
                         // P0000003
                         ns.ReadExactly(b, 0, TYPESIZE);
-                        param1 = System.Text.Encoding.UTF8.GetString(b);
-                        if (param1.Equals(PARAM4))
+                        paramname = System.Text.Encoding.UTF8.GetString(b);
+                        if (paramname.Equals(PARAM4))
                         {
                             ns.ReadExactly(b, 0, TYPESIZE);
                             tempstr = System.Text.Encoding.UTF8.GetString(b);
