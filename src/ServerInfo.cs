@@ -495,8 +495,8 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                             {
                                 while (readcount < size)
                                 {
-                                    int barray = ns.Read(retdata, 0, RSIZE);
-                                    if (barray == 0)
+                                    int readlength = ns.Read(retdata, 0, RSIZE);
+                                    if (readlength == 0)
                                     {
                                         // 画像の途中で切断された場合
                                         retcode = (int)RETCODE.networkerr;
@@ -504,7 +504,7 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                                     }
                                     try
                                     {
-                                        fs.Write(retdata, 0, barray);
+                                        fs.Write(retdata, 0, readlength);
                                     }
                                     catch (Exception)
                                     {
@@ -516,7 +516,7 @@ namespace ASM970.control.Lib.ASC970ServerInfo
                                         retcode = (int)RETCODE.ioerr;
                                         return retcode;
                                     }
-                                    readcount += barray;
+                                    readcount += readlength;
                                 }
                             }
                         }
@@ -991,14 +991,14 @@ namespace ASM970.control.Lib.ASC970ServerInfo
 
 
                         char[] pData = Enumerable.Repeat((char)0, len).ToArray();
-                        int BarrayLength = 0;
+                        int ReadLength = 0;
                         int CurLen = 0;
                         while (CurLen < len)
                         {
-                            BarrayLength = sr.Read(pData, CurLen, len - CurLen);
-                            CurLen += BarrayLength;
+                            ReadLength = sr.Read(pData, CurLen, len - CurLen);
+                            CurLen += ReadLength;
 
-                            if (BarrayLength == 0)
+                            if (ReadLength == 0)
                             {
                                 break;
                             }
