@@ -113,6 +113,7 @@ namespace ASM970.control.Lib.ASC970ServerInfo.Tests
             _info.setPortNo((uint)((IPEndPoint)once.LocalEndpoint).Port);
             return Task.Run(() =>
             {
+                using (once)
                 using (TcpClient client = once.AcceptTcpClient())
                 {
                     NetworkStream ns = client.GetStream();
@@ -121,7 +122,6 @@ namespace ASM970.control.Lib.ASC970ServerInfo.Tests
                     ns.ReadExactly(new byte[Convert.ToInt32(Encoding.ASCII.GetString(head, 8, 8), 16)]);
                     ns.Write(Encoding.ASCII.GetBytes(answer));
                 }
-                once.Stop();
             });
         }
 
